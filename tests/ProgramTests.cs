@@ -15,6 +15,7 @@ public class ProgramTests : IDisposable
     private const string UserCodes = @"Software\Microsoft\Installer\UpgradeCodes";
     private const string MachineCodes = @"SOFTWARE\Classes\Installer\UpgradeCodes";
     private const string Uninstall = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
+    private const string UpgradeCode = "9EB742A30032E09459FFA1F1EB6C4689";
     private const string Packed1 = "87654321BA09FEDC2143658709BADCFE";
     private const string Product1 = "{12345678-90AB-CDEF-1234-567890ABCDEF}";
     private const string Packed2 = "4D3C2B1A6F5E817092A3B4C5D6E7F809";
@@ -44,7 +45,7 @@ public class ProgramTests : IDisposable
     [InlineData("machine", MachineCodes)]
     public void RemovesEveryCopy(string hive, string upgradeCodes)
     {
-        SetKey(hive, upgradeCodes + @"\9EB742A30032E09459FFA1F1EB6C4689", Packed1);
+        SetKey(hive, upgradeCodes + @"\" + UpgradeCode, Packed1);
         SetKey(hive, upgradeCodes + @"\4F123F04DE611A84892DA5DFD5B13775", Packed2, "NotAPackedProductCode_0123456789");
         SetKey(hive, Uninstall + @"\Dravatec MqPro Internet Client_is1",
             "UninstallString=\"" + Stubs + "/unins000.exe\" /LOG");
@@ -64,7 +65,7 @@ public class ProgramTests : IDisposable
     [Fact]
     public void TakesOneArgumentUserOrMachineInAnyCase()
     {
-        SetKey("machine", MachineCodes + @"\9EB742A30032E09459FFA1F1EB6C4689", Packed1);
+        SetKey("machine", MachineCodes + @"\" + UpgradeCode, Packed1);
 
         foreach (string args in new[] { "", "machine user", "all" })
             Assert.Equal(87, Run(args));
@@ -79,7 +80,7 @@ public class ProgramTests : IDisposable
     [InlineData("87", 87)]
     public void TheFirstFailingUninstallDecidesTheResult(string msiexecExit, int expected)
     {
-        SetKey("user", UserCodes + @"\9EB742A30032E09459FFA1F1EB6C4689", Packed1);
+        SetKey("user", UserCodes + @"\" + UpgradeCode, Packed1);
         SetKey("user", Uninstall + @"\mqpro_is1", "UninstallString=/bin/false");
         env["MSIEXEC_EXIT"] = msiexecExit;
 
@@ -93,7 +94,7 @@ public class ProgramTests : IDisposable
     public void AnUnexpectedFailureEndsIn1603AndTheLogIsAppendedTo()
     {
         Assert.Equal(0, Run("user"));
-        SetKey("user", UserCodes + @"\9EB742A30032E09459FFA1F1EB6C4689", Packed1);
+        SetKey("user", UserCodes + @"\" + UpgradeCode, Packed1);
         env["PATH"] = "/usr/bin:/bin";
 
         Assert.Equal(1603 & 0xFF, Run("user"));
