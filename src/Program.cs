@@ -117,11 +117,11 @@ internal static class Program
 
     private static int RemoveMsi(string productCode)
     {
-        string log = Path.Combine(Path.GetTempPath(),
+        string logPath = Path.Combine(Path.GetTempPath(),
             "MqProSetup_Remove_" + productCode.Trim('{', '}') + ".log");
         // /qn runs with no UI and /l*v writes a verbose log per product. The path is quoted
         // because the temp folder may contain spaces.
-        string arguments = "/x " + productCode + " /qn /norestart /l*v \"" + log + "\"";
+        string arguments = "/x " + productCode + " /qn /norestart /l*v \"" + logPath + "\"";
         Log("MSI " + productCode + ": msiexec " + arguments);
 
         int code = Run(Path.Combine(Environment.SystemDirectory, "msiexec.exe"), arguments);
